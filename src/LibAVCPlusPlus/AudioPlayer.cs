@@ -1,0 +1,95 @@
+using LibAVCPlusPlus;
+using LibAVCPlusPlus.InfoData;
+using NAudio.Wave;
+
+namespace LibAVCPlusPlus
+{
+    public class AudioPlayer
+    {
+        public int number_device_speakers;
+        private WaveFormat waveFormat;
+        private WaveOut waveOut;
+        private BufferedWaveProvider bufferedWaveProvide;
+
+        public AudioPlayer(int device, int sampleRate, int bitRate, int channels, int bufferedLength)
+        {
+            InitAudioPlayer(device, sampleRate, bitRate, channels, bufferedLength);
+        }
+
+        public AudioPlayer(int device, int sampleRate, int channels, int bufferedLength)
+        {
+            int bitRate = 16;
+            InitAudioPlayer(device, sampleRate, bitRate, channels, bufferedLength);
+        }
+
+        public AudioPlayer(int device, int sampleRate, int channels)
+        {
+            int bitRate = 16;
+            InitAudioPlayer(device, sampleRate, bitRate, channels, 80000);
+        }
+
+        public AudioPlayer(int device)
+        {
+            int bufferedLength = 80000;
+            int channels = 1;
+            int bitRate = 16;
+            int sampleRate = 8000;
+            InitAudioPlayer(device, sampleRate, bitRate, channels, bufferedLength);
+        }
+
+        public void AddSampleBuffer(byte[] buffer)
+        {
+            if (bufferedWaveProvide != null)
+                bufferedWaveProvide.AddSamples(buffer, 0, buffer.Length);
+        }
+
+        public void Start()
+        {
+            if (waveOut.PlaybackState != PlaybackState.Playing)
+            {
+                waveOut = new WaveOut();
+                waveOut.DeviceNumber = number_device_speakers;
+                waveOut.Init(bufferedWaveProvide);
+                waveOut.Play();
+            }
+        }
+
+        public void Stop()
+        {
+            if (waveOut.PlaybackState == PlaybackState.Playing)
+            {
+                waveOut.Stop();
+            }
+        }
+
+
+        public void re_set_device_speakers(int number_device_speakers)
+        {
+            this.number_device_speakers = number_device_speakers;
+            Stop();
+            Start();
+        }
+
+        private void InitAudioPlayer(int device, int sampleRate, int bitRate, int channels, int bufferedLength)
+        {
+            if (WaveOut.DeviceCount > 0)
+            {
+                int wavein_dev_id = 0;
+                if (device < WaveOut.DeviceCount)
+                    wavein_dev_id = device;
+                else
+                    wavein_dev_id = 0;
+                device = wavein_dev_id;
+                waveFormat = new WaveFormat(sampleRate, bitRate, channels);
+                bufferedWaveProvide = new BufferedWaveProvider(waveFormat);
+                bufferedWaveProvide.BufferLength = bufferedLength;
+                bufferedWaveProvide.DiscardOnBufferOverflow = true; // overflow buffer (data) deleted
+                number_device_speakers = device;
+                waveOut = new WaveOut();
+                waveOut.DeviceNumber = number_device_speakers;
+                waveOut.Init(bufferedWaveProvide);
+                waveOut.Play();
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace LibAVCPlusPlus.InfoData
+{
+    public class InfoTalkFoscam
+    {
+        public InfoTalkFoscam()
+        {
+        }
+    }
+}
