@@ -526,7 +526,6 @@ namespace LibAVCPlusPlus
         {
             this.infoConnection = infoConnection;
             this.infoDecode = infoDecode;
-            av_register_all();
             avformat_network_init();
 
         }
