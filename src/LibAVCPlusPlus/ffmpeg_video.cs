@@ -34,14 +34,17 @@ namespace LibAVCPlusPlus
         #region Private methods
         private void WorkerStop()
         {
-
+            timer.Stop();
+            AVFrame* frame = frameRGBA;
+            av_frame_free(&frame);
+            frameRGBA = null;
+            status_connect = status_connect.stop;
         }
         #endregion
         protected void raise_ReturnImage(byte[] value0, System.Int32 value1) { ReturnImageEventHandler event0 = ReturnImage; if (event0 != null) event0(value0, value1); }
         public ffmpeg_video(InfoData.InfoConnection infoConnection)
         {
             this.infoConnection = infoConnection;
-            av_register_all();
         }
 
         public void Start()
@@ -54,6 +57,7 @@ namespace LibAVCPlusPlus
 
         public void Stop()
         {
+            lock (image_lock) is_allow_stop = true;
             if (ReturnImage != null)
                 ReturnImage(null, 0);
             is_running = false;
