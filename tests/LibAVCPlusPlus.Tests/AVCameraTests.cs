@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading;
+using FFmpeg.AutoGen;
+using LibAVCPlusPlus.InfoData;
+using Xunit;
+
+namespace LibAVCPlusPlus.Tests
+{
+    public class CameraAudioStandIn : IDisposable
+    {
+        public const int Port = 18093;
+        private readonly System.Diagnostics.Process process = StandIns.CameraAudio(Port, "admin", "secret");
+
+        public CameraAudioStandIn()
+        {
+            // Stop() aborts the listening thread and leaves its connection open, so a host that
+            // listens to one camera more than twice raises .NET's limit of two connections a host
+            System.Net.ServicePointManager.DefaultConnectionLimit = 16;
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+        }
+    }
+
+    public class AVCameraTests : IClassFixture<CameraAudioStandIn>
+    {
+        private readonly ConcurrentQueue<string> status = new ConcurrentQueue<string>();
+        private readonly string speakers = StandIns.Speakers();
+
+        private AVCamera Listen(string path, int row, AVCodecID codec, string password = "secret")
+        {
+            AVCamera camera = new AVCamera(
+                new InfoConnection("http", "127.0.0.1", CameraAudioStandIn.Port, path + "?rate=8000&tone=440", "admin", password, 0),
+                new InfoDecode(row, (int)codec, 8000, 16, 1));
+            camera.Status += message => status.Enqueue(message);
+            camera.Start(0);
+            return camera;
+        }
+
+        // The main frequency of what the speaker played, from the zero crossings of its sound,
+        // the silence that the player pads with left out.
+        private double MainFrequency()
+        {
+            byte[] played = StandIns.Played(speakers, 0);
+            short[] sound = Enumerable.Range(0, played.Length / 2).Select(i => BitConverter.ToInt16(played, i * 2)).Where(s => s != 0).ToArray();
+            int crossings = Enumerable.Range(1, Math.Max(sound.Length - 1, 0)).Count(i => (sound[i - 1] < 0) != (sound[i] < 0));
+            return sound.Length < 8000 ? 0 : crossings / 2.0 / (sound.Length / 8000.0);
+        }
+
+        [Fact]
+        public void UlawToneIsHeardUntilStop()
+        {
+            AVCamera camera = Listen("ulaw", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW);
+            StandIns.WaitFor(() => MainFrequency() > 0, 10);
+            Assert.InRange(MainFrequency(), 420, 460);
+            Assert.Equal(new[] { "((<>))", "Deaf" }, status.ToArray());
+
+            camera.Stop();
+            Assert.Equal(new[] { "((<>))", "Deaf", "((<x>))", "Listen" }, status.Take(4));
+            Thread.Sleep(1000);
+            int heard = StandIns.Played(speakers, 0).Length;
+            Thread.Sleep(1000);
+            Assert.All(StandIns.Played(speakers, 0).Skip(heard), b => Assert.Equal(0, b));
+        }
+
+        [Theory]
+        [InlineData("mixed", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW)]
+        [InlineData("row5", 5, AVCodecID.AV_CODEC_ID_PCM_S16LE)]
+        [InlineData("row6", 6, AVCodecID.AV_CODEC_ID_PCM_S16LE)]
+        [InlineData("row7", 7, AVCodecID.AV_CODEC_ID_PCM_S16LE)]
+        public void EachFramingDeliversTheTone(string path, int row, AVCodecID codec)
+        {
+            AVCamera camera = Listen(path, row, codec);
+            StandIns.WaitFor(() => MainFrequency() > 0, 10);
+            camera.Stop();
+            Assert.InRange(MainFrequency(), 420, 460);
+        }
+
+        [Fact]
+        public void WrongPasswordIsReportedRetriedThenStopped()
+        {
+            AVCamera camera = Listen("ulaw", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW, "wrong");
+            StandIns.WaitFor(() => !camera.is_running, 30);
+            Assert.False(camera.is_running);
+            Assert.Equal(4, status.Count(s => s.StartsWith("((<x>))") && s.Contains("401")));
+            Assert.Equal(new[] { "((<x>))", "Listen" }, status.Skip(status.Count - 2));
+            Assert.All(StandIns.Played(speakers, 0), b => Assert.Equal(0, b));
+        }
+    }
+}
