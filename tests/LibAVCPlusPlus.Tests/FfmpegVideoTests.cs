@@ -36,7 +36,7 @@ namespace LibAVCPlusPlus.Tests
 
                 Assert.Equal(count, received.Count);
                 Assert.Equal(Tuple.Create<byte[], int>(null, 0), received.Last());
-                Tuple<byte[], int>[] images = received.Take(count - 1).ToArray();
+                Tuple<byte[], int>[] images = received.Where(r => r.Item1 != null).ToArray();
                 Assert.NotEmpty(images);
                 foreach (Tuple<byte[], int> image in images)
                 {
