@@ -618,7 +618,7 @@ namespace LibAVCPlusPlus
                 raise_Status("Listen");
                 is_running = false;
 
-                if (thread.ThreadState == System.Threading.ThreadState.Running)
+                if (thread.ThreadState == System.Threading.ThreadState.Running || thread.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
                 {
                     thread.Suspend();
                 }

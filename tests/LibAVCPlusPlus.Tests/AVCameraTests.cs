@@ -51,6 +51,15 @@ namespace LibAVCPlusPlus.Tests
             return sound.Length < 8000 ? 0 : crossings / 2.0 / (sound.Length / 8000.0);
         }
 
+        // What the player already holds plays out; after that the speaker must stay silent.
+        private void AssertStaysSilent()
+        {
+            StandIns.WaitFor(() => StandIns.Played(speakers, 0).Reverse().Take(3200).All(b => b == 0), 5);
+            int heard = StandIns.Played(speakers, 0).Length;
+            Thread.Sleep(1000);
+            Assert.All(StandIns.Played(speakers, 0).Skip(heard), b => Assert.Equal(0, b));
+        }
+
         [Fact]
         public void UlawToneIsHeardUntilStop()
         {
@@ -61,10 +70,22 @@ namespace LibAVCPlusPlus.Tests
 
             camera.Stop();
             Assert.Equal(new[] { "((<>))", "Deaf", "((<x>))", "Listen" }, status.Take(4));
-            Thread.Sleep(1000);
-            int heard = StandIns.Played(speakers, 0).Length;
-            Thread.Sleep(1000);
-            Assert.All(StandIns.Played(speakers, 0).Skip(heard), b => Assert.Equal(0, b));
+            AssertStaysSilent();
+        }
+
+        [Fact]
+        public void SuppendThreadPausesAndStartResumesListening()
+        {
+            AVCamera camera = Listen("ulaw", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW);
+            StandIns.WaitFor(() => MainFrequency() > 0, 10);
+            camera.SuppendThread();
+            AssertStaysSilent();
+
+            int resumed = StandIns.Played(speakers, 0).Length;
+            camera.Start(0);
+            StandIns.WaitFor(() => StandIns.Played(speakers, 0).Skip(resumed).Any(b => b != 0), 5);
+            camera.Stop();
+            Assert.Contains(StandIns.Played(speakers, 0).Skip(resumed), b => b != 0);
         }
 
         [Theory]
