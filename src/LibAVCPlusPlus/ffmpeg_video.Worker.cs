@@ -24,6 +24,7 @@ namespace LibAVCPlusPlus
         private void WorkerStart()
         {
             times_for_reconnect = time_loop;
+            avformat_network_init();
             interrupt = p => is_allow_stop || count_times_for_check_reconnect > times_for_reconnect ? 1 : 0;
             timer = new Timer(1000);
             timer.Elapsed += timer_Elapsed;
@@ -62,7 +63,6 @@ namespace LibAVCPlusPlus
             infoDataStream = new InfoDataStream();
             count_times_for_check_reconnect = 0;
             string url = infoConnection.protocal + "://" + infoConnection.username + ":" + infoConnection.password + "@" + infoConnection.ipordomain + ":" + infoConnection.port + "/" + infoConnection.urlstream;
-            avformat_network_init();
             AVFormatContext* formatContext = avformat_alloc_context();
             formatContext->interrupt_callback.callback = interrupt;
             AVDictionary* options = null;
@@ -178,7 +178,6 @@ namespace LibAVCPlusPlus
             avcodec_free_context(&codecContext);
             av_frame_free(&frame);
             sws_freeContext(infoDataStream.sws_ctx);
-            infoDataStream = new InfoDataStream();
         }
     }
 }
