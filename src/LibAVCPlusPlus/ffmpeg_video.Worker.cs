@@ -171,13 +171,7 @@ namespace LibAVCPlusPlus
 
         private void CloseStream()
         {
-            AVFormatContext* formatContext = infoDataStream.avFormatContext;
-            AVCodecContext* codecContext = infoDataStream.vCodecContext;
-            AVFrame* frame = infoDataStream.vFrame;
-            avformat_close_input(&formatContext);
-            avcodec_free_context(&codecContext);
-            av_frame_free(&frame);
-            sws_freeContext(infoDataStream.sws_ctx);
+            infoDataStream.Release();
         }
     }
 }

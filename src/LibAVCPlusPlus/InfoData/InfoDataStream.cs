@@ -31,26 +31,31 @@ namespace LibAVCPlusPlus.InfoData
             aFrame = null;
         }
 
+        // Frees what was opened or allocated for the stream; the codecs are the library's own,
+        // and the streams belong to the format context, so those are only let go.
         public void Release()
         {
             if (avFormatContext != null)
-                av_free(avFormatContext);
+                fixed (AVFormatContext** p = &avFormatContext) avformat_close_input(p);
             if (vCodecContext != null)
-                av_free(vCodecContext);
+                fixed (AVCodecContext** p = &vCodecContext) avcodec_free_context(p);
             if (vCodec != null)
-                av_free(vCodec);
+                vCodec = null;
             if (vStream != null)
-                av_free(vStream);
+                vStream = null;
             if (vFrame != null)
-                av_free(vFrame);
+                fixed (AVFrame** p = &vFrame) av_frame_free(p);
+            if (sws_ctx != null)
+                sws_freeContext(sws_ctx);
+            sws_ctx = null;
             if (aCodecContext != null)
-                av_free(aCodecContext);
+                fixed (AVCodecContext** p = &aCodecContext) avcodec_free_context(p);
             if (aCodec != null)
-                av_free(aCodec);
+                aCodec = null;
             if (aStream != null)
-                av_free(aStream);
+                aStream = null;
             if (aFrame != null)
-                av_free(aFrame);
+                fixed (AVFrame** p = &aFrame) av_frame_free(p);
         }
     }
 }
