@@ -45,7 +45,8 @@ namespace LibAVCPlusPlus
 
         public void Start()
         {
-            if (waveOut.PlaybackState != PlaybackState.Playing)
+            // without an output device no player was made (see InitAudioPlayer)
+            if (waveOut != null && waveOut.PlaybackState != PlaybackState.Playing)
             {
                 waveOut = new WaveOut();
                 waveOut.DeviceNumber = number_device_speakers;
@@ -56,7 +57,7 @@ namespace LibAVCPlusPlus
 
         public void Stop()
         {
-            if (waveOut.PlaybackState == PlaybackState.Playing)
+            if (waveOut != null && waveOut.PlaybackState == PlaybackState.Playing)
             {
                 waveOut.Stop();
             }

@@ -1,8 +1,9 @@
 /* Stand-in for the sound card behind Windows' winmm.dll (built as libwinmm.so, which Mono
  * loads for "winmm.dll"). It offers the wave-out calls that NAudio's WaveOut makes, with two
- * devices: each written buffer is "played" from the device's own thread at the real rate of
- * its format, appended to the file $WINMM_OUT.<device> (nothing is written without
- * WINMM_OUT), then marked done and reported through the function callback (WOM_DONE).
+ * devices (or as many as $WINMM_DEVICES says): each written buffer is "played" from the
+ * device's own thread at the real rate of its format, appended to the file $WINMM_OUT.<device>
+ * (nothing is written without WINMM_OUT), then marked done and reported through the function
+ * callback (WOM_DONE).
  * Once waveOutReset or waveOutClose has returned, no callback comes for a queued buffer. */
 #include <errno.h>
 #include <pthread.h>
@@ -102,7 +103,9 @@ static void *play(void *arg)
 
 uint32_t waveOutGetNumDevs(void)
 {
-    return DEVICES;
+    /* WINMM_DEVICES=0 stands for a machine without an output device */
+    const char *devices = getenv("WINMM_DEVICES");
+    return devices ? (uint32_t)atoi(devices) : DEVICES;
 }
 
 uint32_t waveOutOpen(Device **phwo, uintptr_t device, const WAVEFORMATEX *format,

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -41,6 +42,23 @@ namespace LibAVCPlusPlus.Tests
             Assert.True(Holds(StandIns.Played(speakers, 1), Sound));
             Assert.False(Holds(StandIns.Played(speakers, 0), Sound));
             player.Stop();
+        }
+
+        [Fact]
+        public void WithoutAnOutputDeviceStartAndStopDoNothing()
+        {
+            Environment.SetEnvironmentVariable("WINMM_DEVICES", "0");
+            try
+            {
+                AudioPlayer player = new AudioPlayer(0);
+                player.AddSampleBuffer(Sound);
+                player.Start();
+                player.Stop();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WINMM_DEVICES", null);
+            }
         }
     }
 }
