@@ -4,7 +4,8 @@
 Usage: camera_audio.py PORT [USER PASSWORD]   (user and password default to admin / admin)
 
 It generates a tone (no recorded data) at the requested rate, ?rate=8000&tone=440 by default,
-and serves it paced at the real rate, in the framings that LibAVCPlusPlus's AVCamera reads:
+in parts of ?part=0.2 seconds, and serves it paced at the real rate,
+in the framings that LibAVCPlusPlus's AVCamera reads:
   /ulaw     application/octet-stream, G.711 u-law bytes
   /mixed    multipart/mixed; boundary=..., u-law parts with their headers
   /row5     multipart parts separated by myboundary, each a 28-byte header then 16-bit PCM
@@ -49,6 +50,7 @@ class Camera(BaseHTTPRequestHandler):
         query = parse_qs(url.query)
         rate = int(query.get("rate", ["8000"])[0])
         tone = float(query.get("tone", ["440"])[0])
+        part_seconds = float(query.get("part", [PART_SECONDS])[0])
         framing = {
             "/ulaw": ("application/octet-stream", lambda pcm, law: law),
             "/mixed": ("multipart/mixed; boundary=camaudio", lambda pcm, law:
@@ -64,7 +66,7 @@ class Camera(BaseHTTPRequestHandler):
         self.send_response(200)
         self.send_header("Content-Type", framing[0])
         self.end_headers()
-        count = int(rate * PART_SECONDS)
+        count = int(rate * part_seconds)
         start = time.monotonic()
         part = 0
         try:
@@ -74,7 +76,7 @@ class Camera(BaseHTTPRequestHandler):
                 self.wfile.write(framing[1](pcm, bytes(ulaw(s) for s in samples)))
                 self.wfile.flush()
                 part += 1
-                time.sleep(max(0.0, start + (part - 1) * PART_SECONDS - time.monotonic()))
+                time.sleep(max(0.0, start + (part - 1) * part_seconds - time.monotonic()))
         except (BrokenPipeError, ConnectionResetError):
             pass
 

@@ -25,13 +25,13 @@ namespace LibAVCPlusPlus
             ResponseStream();
         }
 
-        private void DecodeAudioFrame(byte[] buffer)
+        private void DecodeAudioFrame(byte[] buffer, int length)
         {
             AVPacket* packet = av_packet_alloc();
             fixed (byte* data = buffer)
             {
                 packet->data = data;
-                packet->size = buffer.Length;
+                packet->size = length;
                 if (avcodec_send_packet(infoDataStream.aCodecContext, packet) == 0)
                     while (avcodec_receive_frame(infoDataStream.aCodecContext, infoDataStream.aFrame) == 0)
                     {

@@ -64,11 +64,12 @@ namespace LibAVCPlusPlus
             {
                 Stream stream = httpWebResponse.GetResponseStream();
                 byte[] buff = new byte[512];
+                int bytes;
                 raise_Status("Deaf");
                 if (!is_stop_now)
-                    while (stream.Read(buff, 0, 512) > 0)
+                    while ((bytes = stream.Read(buff, 0, 512)) > 0)
                     {
-                        DecodeAudioFrame(buff);
+                        DecodeAudioFrame(buff, bytes);
                         if (is_stop_now) break;
                     }
             }
@@ -227,7 +228,7 @@ namespace LibAVCPlusPlus
                                         MemoryStream memoryStream = new MemoryStream();
                                         memoryStream.Write(buffer, pos1 + 4, content_length);
                                         byte[] bufferRaw = memoryStream.GetBuffer();
-                                        DecodeAudioFrame(bufferRaw);
+                                        DecodeAudioFrame(bufferRaw, content_length);
 
 
                                         int _pos = pos3 + _boundary_length;
@@ -305,27 +306,32 @@ namespace LibAVCPlusPlus
                         Array.Copy(read, 0, bufferTemp, bytes_write, bytes);
                         bytes_write = bytes + bytes_write;
 
-                        if (find == false)
+                        // play every whole frame that has come in
+                        while (bytes_write >= 12)
                         {
-                            find = true;
-
-                            count_bytes_get_audio = BitConverter.ToInt32(bufferTemp, 8);
-
-                        }
-                        else
-                        {
-
-                            if (bytes_write > count_bytes_get_audio + 40)
+                            if (find == false)
                             {
-                                byte[] buffer = new byte[count_bytes_get_audio];
-                                Array.Copy(bufferTemp, 40, buffer, 0, count_bytes_get_audio);
-                                audioPlayer.AddSampleBuffer(buffer);
+                                find = true;
 
-                                int new_bytes_write;
-                                new_bytes_write = bytes_write - count_bytes_get_audio - 40;
-                                Array.Copy(bufferTemp, count_bytes_get_audio + 40, bufferTemp, 0, new_bytes_write);
-                                bytes_write = new_bytes_write;
-                                find = false;
+                                count_bytes_get_audio = BitConverter.ToInt32(bufferTemp, 8);
+
+                            }
+                            else
+                            {
+
+                                if (bytes_write > count_bytes_get_audio + 40)
+                                {
+                                    byte[] buffer = new byte[count_bytes_get_audio];
+                                    Array.Copy(bufferTemp, 40, buffer, 0, count_bytes_get_audio);
+                                    audioPlayer.AddSampleBuffer(buffer);
+
+                                    int new_bytes_write;
+                                    new_bytes_write = bytes_write - count_bytes_get_audio - 40;
+                                    Array.Copy(bufferTemp, count_bytes_get_audio + 40, bufferTemp, 0, new_bytes_write);
+                                    bytes_write = new_bytes_write;
+                                    find = false;
+                                }
+                                else break;
                             }
                         }
 

@@ -31,10 +31,10 @@ namespace LibAVCPlusPlus.Tests
         private readonly ConcurrentQueue<string> status = new ConcurrentQueue<string>();
         private readonly string speakers = StandIns.Speakers();
 
-        private AVCamera Listen(string path, int row, AVCodecID codec, string password = "secret")
+        private AVCamera Listen(string path, int row, AVCodecID codec, string password = "secret", string part = "0.2")
         {
             AVCamera camera = new AVCamera(
-                new InfoConnection("http", "127.0.0.1", CameraAudioStandIn.Port, path + "?rate=8000&tone=440", "admin", password, 0),
+                new InfoConnection("http", "127.0.0.1", CameraAudioStandIn.Port, path + "?rate=8000&tone=440&part=" + part, "admin", password, 0),
                 new InfoDecode(row, (int)codec, 8000, 16, 1));
             camera.Status += message => status.Enqueue(message);
             camera.Start(0);
@@ -45,10 +45,23 @@ namespace LibAVCPlusPlus.Tests
         // the silence that the player pads with left out.
         private double MainFrequency()
         {
-            byte[] played = StandIns.Played(speakers, 0);
-            short[] sound = Enumerable.Range(0, played.Length / 2).Select(i => BitConverter.ToInt16(played, i * 2)).Where(s => s != 0).ToArray();
+            short[] sound = Samples().Where(s => s != 0).ToArray();
             int crossings = Enumerable.Range(1, Math.Max(sound.Length - 1, 0)).Count(i => (sound[i - 1] < 0) != (sound[i] < 0));
             return sound.Length < 8000 ? 0 : crossings / 2.0 / (sound.Length / 8000.0);
+        }
+
+        private short[] Samples()
+        {
+            byte[] played = StandIns.Played(speakers, 0);
+            return Enumerable.Range(0, played.Length / 2).Select(i => BitConverter.ToInt16(played, i * 2)).ToArray();
+        }
+
+        // The largest step between neighbouring samples of the sound: the tone moves at most
+        // about 4150 a sample, more is a splice of bytes that were not the camera's next ones.
+        private int LargestStep()
+        {
+            short[] s = Samples();
+            return Enumerable.Range(1, Math.Max(s.Length - 1, 0)).Where(i => s[i] != 0 && s[i - 1] != 0).Select(i => Math.Abs(s[i] - s[i - 1])).DefaultIfEmpty().Max();
         }
 
         // What the player already holds plays out; after that the speaker must stay silent.
@@ -66,6 +79,7 @@ namespace LibAVCPlusPlus.Tests
             AVCamera camera = Listen("ulaw", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW);
             StandIns.WaitFor(() => MainFrequency() > 0, 10);
             Assert.InRange(MainFrequency(), 420, 460);
+            Assert.InRange(LargestStep(), 0, 5000);
             Assert.Equal(new[] { "((<>))", "Deaf" }, status.ToArray());
 
             camera.Stop();
@@ -99,6 +113,19 @@ namespace LibAVCPlusPlus.Tests
             StandIns.WaitFor(() => MainFrequency() > 0, 10);
             camera.Stop();
             Assert.InRange(MainFrequency(), 420, 460);
+        }
+
+        // Parts of 20 ms: each is played whole, and all of them as they come
+        [Theory]
+        [InlineData("mixed", 0, AVCodecID.AV_CODEC_ID_PCM_MULAW)]
+        [InlineData("row6", 6, AVCodecID.AV_CODEC_ID_PCM_S16LE)]
+        public void SmallPartsArePlayedWholeAsTheyCome(string path, int row, AVCodecID codec)
+        {
+            AVCamera camera = Listen(path, row, codec, part: "0.02");
+            Thread.Sleep(4000);
+            camera.Stop();
+            Assert.InRange(LargestStep(), 0, 5000);
+            Assert.InRange(Samples().Count(s => s != 0), 16000, 40000);
         }
 
         [Fact]
