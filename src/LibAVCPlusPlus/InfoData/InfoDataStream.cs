@@ -39,21 +39,16 @@ namespace LibAVCPlusPlus.InfoData
                 fixed (AVFormatContext** p = &avFormatContext) avformat_close_input(p);
             if (vCodecContext != null)
                 fixed (AVCodecContext** p = &vCodecContext) avcodec_free_context(p);
-            if (vCodec != null)
-                vCodec = null;
-            if (vStream != null)
-                vStream = null;
+            vCodec = null;
+            vStream = null;
             if (vFrame != null)
                 fixed (AVFrame** p = &vFrame) av_frame_free(p);
-            if (sws_ctx != null)
-                sws_freeContext(sws_ctx);
+            sws_freeContext(sws_ctx);
             sws_ctx = null;
             if (aCodecContext != null)
                 fixed (AVCodecContext** p = &aCodecContext) avcodec_free_context(p);
-            if (aCodec != null)
-                aCodec = null;
-            if (aStream != null)
-                aStream = null;
+            aCodec = null;
+            aStream = null;
             if (aFrame != null)
                 fixed (AVFrame** p = &aFrame) av_frame_free(p);
         }
