@@ -373,7 +373,7 @@ namespace LibAVCPlusPlus
                         if (!find)
                         {
                             find = true;
-                            string s = Encoding.UTF8.GetString(bufferTemp, 0, bytes_write).ToString();
+                            string s = Encoding.UTF8.GetString(bufferTemp, 0, bytes_write);
                             if (s.StartsWith("--"))
                             {
                                 Boundary = System.Text.Encoding.UTF8.GetBytes("--myboundary");
@@ -541,10 +541,10 @@ namespace LibAVCPlusPlus
 
         public delegate void StatusEventHandler(string messageStatus);
 
-        protected void raise_Status(System.String value0)
+        protected void raise_Status(string messageStatus)
         {
-            StatusEventHandler event0 = Status;
-            if (event0 != null) event0(value0);
+            StatusEventHandler handler = Status;
+            if (handler != null) handler(messageStatus);
         }
 
         public void WorkerThread()
@@ -565,7 +565,7 @@ namespace LibAVCPlusPlus
                 catch (Exception ex)
                 {
                     System.Console.WriteLine("Try connect times: ALL" + maxTimes + ex.Message);
-                    string mgCamera = (string)("((<x>))" + ex);
+                    string mgCamera = "((<x>))" + ex;
                     raise_Status(mgCamera);
                     if (maxTimes > 3)
                     {

@@ -41,8 +41,8 @@ namespace LibAVCPlusPlus
             status_connect = status_connect.stop;
         }
         #endregion
-        protected void raise_ReturnImage(byte[] value0, System.Int32 value1) { ReturnImageEventHandler event0 = ReturnImage; if (event0 != null) event0(value0, value1); }
-        public ffmpeg_video(InfoData.InfoConnection infoConnection)
+        protected void raise_ReturnImage(byte[] buffer, int int_status_connection) { ReturnImageEventHandler handler = ReturnImage; if (handler != null) handler(buffer, int_status_connection); }
+        public ffmpeg_video(InfoConnection infoConnection)
         {
             this.infoConnection = infoConnection;
         }
