@@ -1,5 +1,3 @@
-using LibAVCPlusPlus;
-using LibAVCPlusPlus.InfoData;
 using NAudio.Wave;
 
 namespace LibAVCPlusPlus

@@ -1,7 +1,6 @@
 using System;
 using System.Timers;
 using FFmpeg.AutoGen;
-using LibAVCPlusPlus;
 using LibAVCPlusPlus.InfoData;
 using static FFmpeg.AutoGen.ffmpeg;
 

@@ -1,6 +1,4 @@
 using FFmpeg.AutoGen;
-using LibAVCPlusPlus;
-using LibAVCPlusPlus.InfoData;
 using static FFmpeg.AutoGen.ffmpeg;
 
 namespace LibAVCPlusPlus.InfoData
