@@ -7,7 +7,7 @@ namespace LibAVCPlusPlus
         public int number_device_speakers;
         private WaveFormat waveFormat;
         private WaveOut waveOut;
-        private BufferedWaveProvider bufferedWaveProvide;
+        private BufferedWaveProvider bufferedWaveProvider;
 
         public AudioPlayer(int device, int sampleRate, int bitRate, int channels, int bufferedLength)
         {
@@ -37,8 +37,8 @@ namespace LibAVCPlusPlus
 
         public void AddSampleBuffer(byte[] buffer)
         {
-            if (bufferedWaveProvide != null)
-                bufferedWaveProvide.AddSamples(buffer, 0, buffer.Length);
+            if (bufferedWaveProvider != null)
+                bufferedWaveProvider.AddSamples(buffer, 0, buffer.Length);
         }
 
         public void Start()
@@ -48,7 +48,7 @@ namespace LibAVCPlusPlus
             {
                 waveOut = new WaveOut();
                 waveOut.DeviceNumber = number_device_speakers;
-                waveOut.Init(bufferedWaveProvide);
+                waveOut.Init(bufferedWaveProvider);
                 waveOut.Play();
             }
         }
@@ -73,20 +73,16 @@ namespace LibAVCPlusPlus
         {
             if (WaveOut.DeviceCount > 0)
             {
-                int wavein_dev_id = 0;
-                if (device < WaveOut.DeviceCount)
-                    wavein_dev_id = device;
-                else
-                    wavein_dev_id = 0;
-                device = wavein_dev_id;
+                if (device >= WaveOut.DeviceCount)
+                    device = 0;
                 waveFormat = new WaveFormat(sampleRate, bitRate, channels);
-                bufferedWaveProvide = new BufferedWaveProvider(waveFormat);
-                bufferedWaveProvide.BufferLength = bufferedLength;
-                bufferedWaveProvide.DiscardOnBufferOverflow = true; // overflow buffer (data) deleted
+                bufferedWaveProvider = new BufferedWaveProvider(waveFormat);
+                bufferedWaveProvider.BufferLength = bufferedLength;
+                bufferedWaveProvider.DiscardOnBufferOverflow = true; // overflow buffer (data) deleted
                 number_device_speakers = device;
                 waveOut = new WaveOut();
                 waveOut.DeviceNumber = number_device_speakers;
-                waveOut.Init(bufferedWaveProvide);
+                waveOut.Init(bufferedWaveProvider);
                 waveOut.Play();
             }
         }
