@@ -67,7 +67,7 @@ namespace LibAVCPlusPlus
                 int bytes;
                 raise_Status("Deaf");
                 if (!is_stop_now)
-                    while ((bytes = stream.Read(buff, 0, 512)) > 0)
+                    while ((bytes = stream.Read(buff, 0, buff.Length)) > 0)
                     {
                         DecodeAudioFrame(buff, bytes);
                         if (is_stop_now) break;
@@ -92,9 +92,9 @@ namespace LibAVCPlusPlus
                 {
                     int b_index;
                     string _boundary;
-                    byte[] _boudaryBytes;
+                    byte[] _boundaryBytes;
                     int _boundary_length;
-                    bool bAnalized;
+                    bool bAnalyzed;
 
                     b_index = strType.IndexOf("boundary", 0);
                     if (b_index != -1)
@@ -112,9 +112,9 @@ namespace LibAVCPlusPlus
                     _boundary = strType.Substring(b_index + 1);
                     _boundary = _boundary.Trim(' ', '\"');
 
-                    _boudaryBytes = ASCII.GetBytes(_boundary);
-                    _boundary_length = _boudaryBytes.Length;
-                    bAnalized = false;
+                    _boundaryBytes = ASCII.GetBytes(_boundary);
+                    _boundary_length = _boundaryBytes.Length;
+                    bAnalyzed = false;
 
                     if (_boundary_length > 0)
                     {
@@ -147,9 +147,9 @@ namespace LibAVCPlusPlus
                                 totalWrite += rb;
                                 bytes = rb + bytes;
 
-                                if (_boundary_length != 0 && bAnalized == false)
+                                if (_boundary_length != 0 && bAnalyzed == false)
                                 {
-                                    pos2 = Find(buffer, _boudaryBytes, 0, bytes);
+                                    pos2 = Find(buffer, _boundaryBytes, 0, bytes);
                                     if (pos2 == -1)
                                     {
                                         continue; /* not find */
@@ -171,10 +171,10 @@ namespace LibAVCPlusPlus
                                         }
 
 
-                                        _boudaryBytes = ASCII.GetBytes(_boundary);
-                                        _boundary_length = _boudaryBytes.Length;
+                                        _boundaryBytes = ASCII.GetBytes(_boundary);
+                                        _boundary_length = _boundaryBytes.Length;
 
-                                        bAnalized = true;
+                                        bAnalyzed = true;
                                     }
 
                                 }
@@ -214,7 +214,7 @@ namespace LibAVCPlusPlus
 
                                     byte[] _need_find;
                                     if (_boundary_length != 0)
-                                        _need_find = _boudaryBytes;
+                                        _need_find = _boundaryBytes;
                                     else
                                         _need_find = EndPattern;
 
@@ -503,8 +503,8 @@ namespace LibAVCPlusPlus
         private int Find2(byte[] buffer, int buffer_len_find, byte[] search)
         {
             int i;
-            int EndPatternLength = search.Length;
-            int BufferSearch = buffer_len_find - EndPatternLength;
+            int search_length = search.Length;
+            int BufferSearch = buffer_len_find - search_length;
             if (0 < BufferSearch)
             {
                 byte b = search[0];
@@ -515,9 +515,9 @@ namespace LibAVCPlusPlus
                     {
                         i = 1;
                         if (!is_stop_now)
-                            for (; i < EndPatternLength && buffer[i + j] == search[i]; i++) ;
+                            for (; i < search_length && buffer[i + j] == search[i]; i++) ;
 
-                        if (i == EndPatternLength)
+                        if (i == search_length)
                         {
                             return j;
                         }
